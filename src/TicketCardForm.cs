@@ -150,15 +150,18 @@ namespace MelvaVik
       lblTitle.Font = new Font(lblTitle.Font.FontFamily, lblTitle.Font.Size * 0.94F, lblTitle.Font.Style);
       lblTitle.TextAlign = ContentAlignment.MiddleLeft;
       lblTitle.AutoEllipsis = true;
+      Point unplaced = Location;
       LoadConfig();
       ApplyCollapsed(collapsed, false);
       // Recomputed after LoadConfig because the saved collapsed flag picks 42 or 218 as the base
       // height.
       ClientSize = new Size(Scale(W_EXPANDED, CurrentDpiScale()), Scale(CurrentHeight(), CurrentDpiScale()));
 
-      // 默认放在主屏右下角
-      Rectangle wa = Screen.PrimaryScreen.WorkingArea;
-      Location = new Point(wa.Left + wa.Width - ClientSize.Width - 24, wa.Top + wa.Height - ClientSize.Height - 24);
+      // 默认放在主屏右下角（未保存位置时）
+      if (Location == unplaced) {
+        Rectangle wa = Screen.PrimaryScreen.WorkingArea;
+        Location = new Point(wa.Left + wa.Width - ClientSize.Width - 24, wa.Top + wa.Height - ClientSize.Height - 24);
+      }
       UpdateRegion();
 
       // 每 1 分钟轮询；启动后稍候先刷新一次
@@ -508,7 +511,9 @@ namespace MelvaVik
     {
       bool engineer = _role == "engineer";
       string statusText = effectiveWorkStatus;
-      lblCountLabel.Text = engineer ? "条未解决 ·" : "条未解决";
+      // The session-lost and never-connected texts of UpdateDisplay stay.
+      if (!sessionDead && !(offline && lastPollOk == DateTime.MinValue))
+        lblCountLabel.Text = engineer ? "条未解决 ·" : "条未解决";
       lblCountLabel.AutoEllipsis = true;
       btnWorkStatus.Visible = engineer;
       btnWorkStatus.Text = statusText;
@@ -647,7 +652,6 @@ namespace MelvaVik
       // Poll also runs on thread-pool threads (popup refresh, status change), so the UI update is
       // marshalled here.
       if (InvokeRequired) { BeginInvoke(new Action(UpdateDisplay)); return; }
-      if (sessionDead || offline) { UpdateWorkStatusUi(); return; }
       UpdateTitle();
       if (sessionDead) {
         lblDot.ForeColor = DANGER;
@@ -683,6 +687,7 @@ namespace MelvaVik
         // Shows the time of the last successful poll, not of this refresh.
         lblTime.Text = "更新于 " + lastPollOk.ToString("HH:mm");
         btnOpen.Enabled = hasOpen || IsStudentRole();
+        btnAsk.Enabled = true;
         Cursor cur = hasOpen ? Cursors.Hand : Cursors.Default;
         latestCard.Cursor = cur; lblLatest.Cursor = cur; lblLatestCaption.Cursor = cur;
       }

@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -68,6 +69,17 @@ namespace MelvaVik.Tests
       TicketCardForm card = NewCard(true);
       Ui(() => Find<Button>(card, "⌄").PerformClick());
       Assert.Contains("server=" + used, File.ReadAllLines(TicketCardForm.ConfigFile));
+    }
+
+    [Fact]
+    public void SavedPositionComesBackElseTheCardSitsBottomRight()
+    {
+      TicketCardForm card = NewCard(true);
+      Assert.True(Ui(() => card.Location == new Point(Screen.PrimaryScreen.WorkingArea.Right - card.ClientSize.Width - 24,
+        Screen.PrimaryScreen.WorkingArea.Bottom - card.ClientSize.Height - 24)));
+      File.WriteAllText(TicketCardForm.ConfigFile, "x=100\ny=100\n");
+      TicketCardForm again = NewCard(true);
+      Assert.Equal(new Point(100, 100), Ui(() => again.Location));
     }
 
     [Fact]
