@@ -95,7 +95,7 @@ namespace MelvaVik.Tests
       File.WriteAllText(TicketCardForm.ConfigFile, "server=" + server + "\ntoken=" + Convert.ToBase64String(enc) + "\n");
     }
 
-    public void Dispose()
+    public virtual void Dispose()
     {
       Ui(() => {
         foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) {
