@@ -511,9 +511,6 @@ namespace MelvaVik
     {
       bool engineer = _role == "engineer";
       string statusText = effectiveWorkStatus;
-      // The session-lost and never-connected texts of UpdateDisplay stay.
-      if (!sessionDead && !(offline && lastPollOk == DateTime.MinValue))
-        lblCountLabel.Text = engineer ? "条未解决 ·" : "条未解决";
       lblCountLabel.AutoEllipsis = true;
       btnWorkStatus.Visible = engineer;
       btnWorkStatus.Text = statusText;
@@ -667,13 +664,14 @@ namespace MelvaVik
       } else {
         if (offline) lblDot.ForeColor = Color.FromArgb(138, 147, 163);
         else lblDot.ForeColor = Color.FromArgb(30, 142, 78);
-        if (openCount < 0) { lblCount.Text = "--"; lblCountLabel.Text = "未解决工单"; }
+        if (openCount < 0) { lblCount.Text = "--"; }
         else {
           // 0 也照常显示
           lblCount.Text = openCount > 99 ? "99+" : openCount.ToString();
-          lblCountLabel.Text = "未解决工单";
           lblCount.ForeColor = openCount > 3 ? WARN : ACCENT;
         }
+        // The session-lost and never-connected branches above keep their own label.
+        lblCountLabel.Text = _role == "engineer" ? "条未解决 ·" : "条未解决";
         bool hasOpen = openCount > 0 && !string.IsNullOrEmpty(latestTicketId);
         if (openCount == 0) {
           lblLatestCaption.Text = "最新工单";
