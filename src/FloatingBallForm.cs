@@ -64,9 +64,7 @@ namespace MelvaVik
       CountText = n < 0 ? "--" : n > 99 ? "99+" : n.ToString();
       Dot = card.HasUnread;
       // Engineers see their work status as the card's status button colours it.
-      string status = card.EffectiveWorkStatus;
-      Fill = !card.IsEngineer ? Color.FromArgb(10, 92, 184) : status == "上班" ? Color.FromArgb(30, 142, 78) :
-        status == "休息" ? Color.FromArgb(199, 124, 17) : Color.FromArgb(107, 118, 134);
+      Fill = card.IsEngineer ? TicketCardForm.WorkStatusColor(card.EffectiveWorkStatus) : Color.FromArgb(10, 92, 184);
       Invalidate();
     }
 

@@ -514,15 +514,21 @@ namespace MelvaVik
       lblCountLabel.AutoEllipsis = true;
       btnWorkStatus.Visible = engineer;
       btnWorkStatus.Text = statusText;
-      btnWorkStatus.ForeColor = statusText == "上班" ? ONLINE :
-        statusText == "休息" ? WARN : Color.FromArgb(107, 118, 134);
+      btnWorkStatus.ForeColor = WorkStatusColor(statusText);
       if (engineer) {
-        lblDot.ForeColor = sessionDead ? DANGER : effectiveWorkStatus == "上班" ? ONLINE :
-          effectiveWorkStatus == "休息" ? WARN : Color.FromArgb(107, 118, 134);
+        lblDot.ForeColor = sessionDead ? DANGER : WorkStatusColor(effectiveWorkStatus);
         tray.Text = "信捷杯工单 · " + statusText;
       } else {
         tray.Text = APP_NAME;
       }
+    }
+
+    /// <summary>
+    /// 上班 green, 休息 amber, anything else grey: the status button, an engineer's dot and the ball.
+    /// </summary>
+    internal static Color WorkStatusColor(string status)
+    {
+      return status == "上班" ? ONLINE : status == "休息" ? WARN : Color.FromArgb(107, 118, 134);
     }
 
     protected override void OnMouseUp(MouseEventArgs e)
