@@ -56,9 +56,9 @@ namespace MelvaVik.Tests
       return Regex.Match(resp, "\"token\":\"([^\"]*)\"").Groups[1].Value;
     }
 
-    private TicketCardForm Card(string user)
+    private TicketCardForm Card(string token)
     {
-      WriteConfig(url, Login(user));
+      WriteConfig(url, token);
       TicketCardForm card = NewCard(false);
       WaitFor(() => Ui(() => card.OpenCount) >= 0);
       return card;
@@ -95,13 +95,13 @@ namespace MelvaVik.Tests
     [Fact]
     public void PollingShowsEachRolesSummary()
     {
-      TicketCardForm student = Card("stu");
+      TicketCardForm student = Card(Login("stu"));
       Assert.Equal(2, student.OpenCount);
       Assert.False(student.IsEngineer);
       Assert.Equal("T2", student.ActivityId);
       Assert.Contains("账号 · 无法登录", Texts(student));
 
-      TicketCardForm engineer = Card("eng");
+      TicketCardForm engineer = Card(Login("eng"));
       Assert.Equal(3, engineer.OpenCount);
       Assert.True(engineer.IsEngineer);
       Assert.Equal("上班", engineer.EffectiveWorkStatus);
@@ -154,7 +154,7 @@ namespace MelvaVik.Tests
     [Fact]
     public void EngineerStatusChangeReachesTheServerAndComesBack()
     {
-      TicketCardForm card = Card("eng");
+      TicketCardForm card = Card(Login("eng"));
       ContextMenuStrip menu = (ContextMenuStrip)typeof(TicketCardForm)
         .GetField("_workStatusMenu", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(card);
       Ui(() => menu.Items.OfType<ToolStripMenuItem>().First(i => i.Text == "休息").PerformClick());
@@ -167,7 +167,7 @@ namespace MelvaVik.Tests
     [Fact]
     public void OpeningAsksTheServerForTheRightHandoff()
     {
-      TicketCardForm card = Card("stu");
+      TicketCardForm card = Card(Login("stu"));
       Browse(() => card.OpenLatestTicket());
       Browse(() => Find<Button>(card, "我要提问").PerformClick());
       Browse(() => card.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().First(i => i.Text == "打开系统").PerformClick());
@@ -178,9 +178,8 @@ namespace MelvaVik.Tests
     public void LogoutTellsTheServerAndClearsTheSession()
     {
       string token = Login("stu");
-      WriteConfig(url, token);
-      TicketCardForm card = NewCard(false);
-      WaitFor(() => Ui(() => card.OpenCount) == 2);
+      TicketCardForm card = Card(token);
+      Assert.Equal(2, card.OpenCount);
       Post(() => card.LogoutConfirmed());
       Answer(LoginDialog(), null);
       Assert.Equal(-1, Ui(() => card.OpenCount));
