@@ -43,6 +43,7 @@ namespace MelvaVik
     private ToolStripMenuItem[] _workStatusItems = new ToolStripMenuItem[] {};
     private bool _changingWorkStatus;
     private System.Windows.Forms.Timer pollTimer;
+    private System.Threading.Timer firstPollTimer;
     private NotifyIcon tray;
     private ToolTip toolTip;
     private ContextMenuStrip trayMenu;
@@ -104,10 +105,10 @@ namespace MelvaVik
     public string GetReadBaseline() { return unreadBaseline; }
     private void SaveReadBaseline() { try { Directory.CreateDirectory(ConfigDir); File.WriteAllText(Path.Combine(ConfigDir, "read-state.config"), "activity=" + unreadBaseline); } catch {} }
     /// <summary>
-    /// The id and summary are captured before opening, because opening can show the login dialog,
-    /// whose poll replaces both fields.
+    /// The id, summary and session are captured before opening, because opening can show the login
+    /// dialog, whose poll replaces them; no activity is marked read when only the dialog showed.
     /// </summary>
-    public string ReadLatestTicket() { string id = latestTicketId; string summary = latestSummary; OpenLatestTicket(); if (!string.IsNullOrEmpty(id)) SetReadBaseline(ActivityId, ActivityAt, true); return summary; }
+    public string ReadLatestTicket() { string id = latestTicketId; string summary = latestSummary; bool signedIn = !sessionDead && !string.IsNullOrEmpty(token); OpenLatestTicket(); if (!string.IsNullOrEmpty(id) && signedIn) SetReadBaseline(ActivityId, ActivityAt, true); return summary; }
 
     internal void SetTestActivity(string id, string at) { ActivityId = id ?? ""; ActivityAt = at ?? ""; OnCardDataChanged(); }
     public void PollNow() { Poll(); }
@@ -169,9 +170,9 @@ namespace MelvaVik
         pollTimer.Interval = 60000;
         pollTimer.Tick += (s, e) => Poll();
       pollTimer.Start();
-      // One-shot thread-pool timer with an infinite period, so it fires once after 800 ms.
-      // BeginInvoke moves the first Poll onto the UI thread.
-      new System.Threading.Timer(_ => BeginInvoke(new Action(Poll)), null, 800, System.Threading.Timeout.Infinite);
+      // One-shot thread-pool timer with an infinite period, so it fires once after 800 ms; the field
+      // keeps it from being collected before then. BeginInvoke moves the first Poll onto the UI thread.
+      firstPollTimer = new System.Threading.Timer(_ => BeginInvoke(new Action(Poll)), null, 800, System.Threading.Timeout.Infinite);
     }
 
     private int CurrentHeight()
@@ -589,6 +590,9 @@ namespace MelvaVik
 
     private void Poll()
     {
+      // Popup refreshes and status changes call this from pool threads; it runs on the UI thread,
+      // which owns the fields and the timer.
+      if (InvokeRequired) { Invoke(new Action(Poll)); return; }
       if (TestMode) { UpdateDisplay(); return; }
       if (string.IsNullOrEmpty(token))
       {
@@ -623,8 +627,11 @@ namespace MelvaVik
       catch (WebException wex)
       {
         HttpWebResponse resp = wex.Response as HttpWebResponse;
+        bool unauthorized = resp != null && resp.StatusCode == HttpStatusCode.Unauthorized;
+        // The error response is closed so that it doesn't hold its connection.
+        if (resp != null) resp.Close();
         // A 401 skips the backoff and prompts for a fresh login instead.
-        if (resp != null && resp.StatusCode == HttpStatusCode.Unauthorized)
+        if (unauthorized)
         {
           sessionDead = true; offline = false;
           UpdateDisplay();
@@ -652,8 +659,7 @@ namespace MelvaVik
 
     private void UpdateDisplay()
     {
-      // Poll also runs on thread-pool threads (popup refresh, status change), so the UI update is
-      // marshalled here.
+      // Marshalled to the UI thread when called from another thread.
       if (InvokeRequired) { BeginInvoke(new Action(UpdateDisplay)); return; }
       UpdateTitle();
       if (sessionDead) {
