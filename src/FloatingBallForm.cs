@@ -12,8 +12,8 @@ namespace MelvaVik
   {
     private const int SIZE = 48;
     private readonly TicketCardForm card;
-    internal string CountText = "--";
-    internal Color Fill = Color.FromArgb(10, 92, 184);
+    internal string CountText;
+    internal Color Fill;
     internal bool Dot;
 
     public static Icon LoadAppIcon()
@@ -64,7 +64,7 @@ namespace MelvaVik
       CountText = n < 0 ? "--" : n > 99 ? "99+" : n.ToString();
       Dot = card.HasUnread;
       // Engineers see their work status as the card's status button colours it.
-      Fill = card.IsEngineer ? TicketCardForm.WorkStatusColor(card.EffectiveWorkStatus) : Color.FromArgb(10, 92, 184);
+      Fill = card.IsEngineer ? TicketCardForm.WorkStatusColor(card.EffectiveWorkStatus) : TicketCardForm.ACCENT;
       Invalidate();
     }
 

@@ -15,7 +15,7 @@ namespace MelvaVik
 {
   public class TicketCardForm : Form
   {
-    private static readonly Color ACCENT = Color.FromArgb(10, 92, 184);    // #0a5cb8 深蓝
+    internal static readonly Color ACCENT = Color.FromArgb(10, 92, 184);    // #0a5cb8 深蓝
     private static readonly Color WARN = Color.FromArgb(199, 124, 17);
     private static readonly Color DANGER = Color.FromArgb(212, 56, 13);
     private static readonly Color ONLINE = Color.FromArgb(30, 142, 78);
