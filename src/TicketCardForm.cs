@@ -167,8 +167,8 @@ namespace MelvaVik
 
       // 每 1 分钟轮询；启动后稍候先刷新一次
       pollTimer = new System.Windows.Forms.Timer();
-        pollTimer.Interval = 60000;
-        pollTimer.Tick += (s, e) => Poll();
+      pollTimer.Interval = 60000;
+      pollTimer.Tick += (s, e) => Poll();
       pollTimer.Start();
       // One-shot thread-pool timer with an infinite period, so it fires once after 800 ms; the field
       // keeps it from being collected before then. BeginInvoke moves the first Poll onto the UI thread.
@@ -218,9 +218,9 @@ namespace MelvaVik
       btnMin = MakeTitleBtn("−", 242, title, (s, e) => RequestMinimize());
       btnSettings = MakeTitleBtn("⚙", 214, title, (s, e) => ShowSettingsMenu(btnSettings));
       btnRefresh = MakeTitleBtn("↻", 186, title, (s, e) => Poll());
-            btnToggle = MakeTitleBtn("⌄", 158, title, (s, e) => ApplyCollapsed(!collapsed, true));
+      btnToggle = MakeTitleBtn("⌄", 158, title, (s, e) => ApplyCollapsed(!collapsed, true));
 
-            toolTip = new ToolTip();
+      toolTip = new ToolTip();
 
       lblCount = new Label();
       lblCount.Text = "--";
@@ -231,7 +231,7 @@ namespace MelvaVik
       Controls.Add(lblCount);
 
       lblCountLabel = new Label();
-            lblCountLabel.Text = "条未解决";
+      lblCountLabel.Text = "条未解决";
       lblCountLabel.ForeColor = Color.FromArgb(79, 96, 116);
       lblCountLabel.Font = new Font(Font.FontFamily, 9.5F);
       lblCountLabel.TextAlign = ContentAlignment.MiddleLeft;
@@ -471,7 +471,7 @@ namespace MelvaVik
       return b;
     }
 
-        private static void CardBorderPaint(object sender, PaintEventArgs e)
+    private static void CardBorderPaint(object sender, PaintEventArgs e)
     {
       Panel panel = (Panel)sender;
       using (Pen pen = new Pen(Color.FromArgb(226, 233, 242)))
