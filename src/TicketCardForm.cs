@@ -200,7 +200,7 @@ namespace MelvaVik
 
       lblDot = new Label();
       lblDot.Text = "●";
-      lblDot.ForeColor = Color.FromArgb(30, 142, 78);
+      lblDot.ForeColor = ONLINE;
       lblDot.Location = new Point(8, 5);
       lblDot.AutoSize = true;
       lblDot.Font = new Font("Segoe UI Symbol", 7);
@@ -282,7 +282,7 @@ namespace MelvaVik
       btnAsk.Bounds = new Rectangle(152, 147, 132, 32);
       btnAsk.FlatStyle = FlatStyle.Flat;
       btnAsk.BackColor = Color.FromArgb(224, 235, 248);
-      btnAsk.ForeColor = Color.FromArgb(10, 92, 184);
+      btnAsk.ForeColor = ACCENT;
       btnAsk.Font = new Font(Font.FontFamily, 9, FontStyle.Bold);
       btnAsk.Cursor = Cursors.Hand;
       btnAsk.TabStop = false;
@@ -518,7 +518,7 @@ namespace MelvaVik
       btnWorkStatus.ForeColor = WorkStatusColor(statusText);
       if (engineer) {
         lblDot.ForeColor = sessionDead ? DANGER : WorkStatusColor(effectiveWorkStatus);
-        tray.Text = "信捷杯工单 · " + statusText;
+        tray.Text = APP_NAME + " · " + statusText;
       } else {
         tray.Text = APP_NAME;
       }
@@ -675,7 +675,7 @@ namespace MelvaVik
         lblLatest.Text = "无法连接服务器";
       } else {
         if (offline) lblDot.ForeColor = Color.FromArgb(138, 147, 163);
-        else lblDot.ForeColor = Color.FromArgb(30, 142, 78);
+        else lblDot.ForeColor = ONLINE;
         if (openCount < 0) { lblCount.Text = "--"; }
         else {
           // 0 也照常显示
