@@ -511,14 +511,13 @@ namespace MelvaVik
     private void UpdateWorkStatusUi()
     {
       bool engineer = _role == "engineer";
-      string statusText = effectiveWorkStatus;
       lblCountLabel.AutoEllipsis = true;
       btnWorkStatus.Visible = engineer;
-      btnWorkStatus.Text = statusText;
-      btnWorkStatus.ForeColor = WorkStatusColor(statusText);
+      btnWorkStatus.Text = effectiveWorkStatus;
+      btnWorkStatus.ForeColor = WorkStatusColor(effectiveWorkStatus);
       if (engineer) {
         lblDot.ForeColor = sessionDead ? DANGER : WorkStatusColor(effectiveWorkStatus);
-        tray.Text = APP_NAME + " · " + statusText;
+        tray.Text = APP_NAME + " · " + effectiveWorkStatus;
       } else {
         tray.Text = APP_NAME;
       }
@@ -915,7 +914,7 @@ namespace MelvaVik
             }
           }
         } finally {
-          if (f != null) ((IDisposable)f).Dispose();
+          f.Dispose();
         }
       }
       finally { loginVisible = false; }
